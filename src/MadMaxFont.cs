@@ -49,8 +49,8 @@ public static class MadMaxFont
             x += g.W + 1;
             shelf = Math.Max(shelf, g.H);
         }
-        manReuse = string.Format("{0} glyphs into cells {1}, rows {2}-{3}", images.Count,
-            string.Join(",", availCells.Take(images.Count)), startRow, y + shelf);
+        manReuse = string.Format("{0} glyphs into {1} free cells, atlas rows {2}-{3}", images.Count,
+            availCells.Length, startRow, y + shelf);
         return f;
     }
 }

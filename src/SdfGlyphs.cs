@@ -68,7 +68,6 @@ public static class SdfGlyphs
         byte[,] cov = Draw(text, font, size);
         int cw = cov.GetLength(1), ch = cov.GetLength(0);
         Ink(cov, out int x0, out int x1, out int y1);
-        if (x1 < 0) { x0 = x1 = cw / 2; y1 = Pad + Baseline; }
         // A joining side gets the tatweel bar from the ink out to the canvas edge, so the field
         // runs on past the crop there and joined letters drawn side by side touch.
         int mid = (x0 + x1) / 2;
