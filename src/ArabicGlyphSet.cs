@@ -42,7 +42,7 @@ public static class ArabicGlyphSet
                     Add(L[f], c++, f == 2 || f == 3, f == 1 || f == 3);
         // Each p is an isolated form and p + 1 its final form, so each pair takes two consecutive
         // codes after the letters.
-        foreach (int p in new[] { 0xFEF7, 0xFEF9, 0xFEFB })
+        foreach (int p in new[] { 0xFEF7, 0xFEF9, 0xFEFB, 0xFEF5 })
         {
             Add(p, c++, false, false);
             Add(p + 1, c++, false, true);

@@ -38,7 +38,7 @@ public static class ArabicShaper
     // Lam followed by one of these alefs becomes a single ligature, isolated or final.
     static int LamAlef(char c)
     {
-        return c == '\u0623' ? 0xFEF7 : c == '\u0625' ? 0xFEF9 : c == '\u0627' ? 0xFEFB : 0;
+        return c == '\u0622' ? 0xFEF5 : c == '\u0623' ? 0xFEF7 : c == '\u0625' ? 0xFEF9 : c == '\u0627' ? 0xFEFB : 0;
     }
 
     static string Shape(string s)

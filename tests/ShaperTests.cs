@@ -9,6 +9,8 @@ public class ShaperTests
         // By hand from the Letters table: alef final 0x70E, beh medial 0x712, hah initial 0x723,
         // reh final 0x72E, meem initial 0x763, read from the left.
         Assert.Equal("\u070E\u0712\u0723\u072E\u0763", ArabicGlyphSet.ToGameText("مرحبا"));
+        // Lam with alef madda is one ligature, coded after the other three lam-alef pairs.
+        Assert.Equal("\u077B", ArabicGlyphSet.ToGameText("لآ"));
         Assert.Equal(ArabicGlyphSet.ToGameText("للتأكيد") + " \u0002A " + ArabicGlyphSet.ToGameText("اضغط"),
                      ArabicGlyphSet.ToGameText("اضغط \u0002A للتأكيد"));
         // The directives are put back in the English order, by position.
@@ -38,8 +40,7 @@ public class ShaperTests
         Assert.Equal("\uFEFB", ArabicShaper.VisualWrapped("لا", 0));
         Assert.Equal("\uFE8F\uFEF7", ArabicShaper.VisualWrapped("لأب", 0));
         Assert.Equal("\uFEFA\uFE91", ArabicShaper.VisualWrapped("بلإ", 0));
-        // Alef with madda has no ligature in the game's set.
-        Assert.Equal("\uFE82\uFEDF", ArabicShaper.VisualWrapped("لآ", 0));
+        Assert.Equal("\uFEF5", ArabicShaper.VisualWrapped("لآ", 0));
     }
 
     [Fact]
