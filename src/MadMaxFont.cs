@@ -20,13 +20,13 @@ public static class MadMaxFont
         if (availCells.Length < images.Count)
             throw new Exception(string.Format("only {0} free cells for {1} glyphs", availCells.Length, images.Count));
         byte[] f = (byte[])font.Clone();
-        int sbk = 4 + (int)BitConverter.ToUInt32(f, 0) + 16;
-        int bm = sbk + BitConverter.ToUInt16(f, sbk - 4) * 24;
+        int records = 4 + (int)BitConverter.ToUInt32(f, 0) + 16;
+        int map = records + BitConverter.ToUInt16(f, records - 4) * 24;
         Array.Clear(f, Atlas + startRow * AtlasW, (AtlasH - startRow) * AtlasW);
 
         // Codes that showed a reused cell show nothing now.
         var reused = new HashSet<int>(availCells.Take(images.Count));
-        for (int m = bm; m + 2 <= f.Length; m += 2)
+        for (int m = map; m + 2 <= f.Length; m += 2)
             if (reused.Contains(BitConverter.ToUInt16(f, m))) { f[m] = 0xFF; f[m + 1] = 0xFF; }
 
         int x = 0, y = startRow, shelf = 0;
@@ -36,7 +36,7 @@ public static class MadMaxFont
             if (x + g.W > MaxX) { x = 0; y += shelf + 1; shelf = 0; }
             if (g.W > MaxX || y + g.H > AtlasH)
                 throw new Exception(string.Format("font atlas full at glyph {0} of {1}", k + 1, images.Count));
-            int cell = availCells[k], b = sbk + cell * 24;
+            int cell = availCells[k], b = records + cell * 24;
             Buffer.BlockCopy(BitConverter.GetBytes(x / (float)AtlasW), 0, f, b, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(y / (float)AtlasH), 0, f, b + 4, 4);
             Buffer.BlockCopy(BitConverter.GetBytes((x + g.W) / (float)AtlasW), 0, f, b + 8, 4);
@@ -45,7 +45,7 @@ public static class MadMaxFont
             f[b + 17] = (byte)g.H;
             for (int r = 0; r < g.H; r++)
                 Buffer.BlockCopy(g.Pixels, r * g.W, f, Atlas + (y + r) * AtlasW + x, g.W);
-            Buffer.BlockCopy(BitConverter.GetBytes((ushort)cell), 0, f, bm + (g.Code - 32) * 2, 2);
+            Buffer.BlockCopy(BitConverter.GetBytes((ushort)cell), 0, f, map + (g.Code - 32) * 2, 2);
             x += g.W + 1;
             shelf = Math.Max(shelf, g.H);
         }

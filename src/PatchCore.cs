@@ -437,8 +437,8 @@ public static class MmInstall
         // then write the modified font back into the archive.
         log("جارٍ بناء الخط العربي...", false);
         uint fontHash = Convert.ToUInt32("13A635B8", 16);
-        byte[] p0 = ArchiveReader.Read(tab, arc, fontHash);
-        if (p0 == null) { log("لم يُعثر على الخط: نسخة اللعبة غير مدعومة.", true); return false; }
+        byte[] font = ArchiveReader.Read(tab, arc, fontHash);
+        if (font == null) { log("لم يُعثر على الخط: نسخة اللعبة غير مدعومة.", true); return false; }
         SdfGlyphs.Baseline = 41;
         SdfGlyphs.MeasureTatweel("Segoe UI", 37);
         var images = new List<GlyphImage>();
@@ -450,10 +450,10 @@ public static class MmInstall
         // The glyph block sits at 4 plus the word at 0. It has a 16-byte header with the glyph
         // count at +12 and 24-byte glyph records, followed by one ushort glyph index per code
         // point from 32, where 0xFFFF means none.
-        int sa = 4 + (int)BitConverter.ToUInt32(p0, 0);
-        int sbk = sa + 16;
-        int ct = BitConverter.ToUInt16(p0, sa + 12);
-        int bm = sbk + ct * 24;
+        int block = 4 + (int)BitConverter.ToUInt32(font, 0);
+        int records = block + 16;
+        int ct = BitConverter.ToUInt16(font, block + 12);
+        int map = records + ct * 24;
         var vanilla = new List<int>();
         // Glyphs for these characters stay. Code points 97 to 122 are not listed, so their cells
         // become free.
@@ -464,7 +464,7 @@ public static class MmInstall
         var keep = new HashSet<int>();
         foreach (int c in vanilla)
         {
-            int g = BitConverter.ToUInt16(p0, bm + (c - 32) * 2);
+            int g = BitConverter.ToUInt16(font, map + (c - 32) * 2);
             if (g != 0xFFFF) keep.Add(g);
         }
 
@@ -473,37 +473,37 @@ public static class MmInstall
         for (int i = 0; i < ct; i++)
         {
             if (!keep.Contains(i)) continue;
-            int b = sbk + i * 24;
+            int b = records + i * 24;
             // Records hold x as a fraction of 1024 and y as a fraction of 512, with pixel width
             // and height at +16 and +17. The bitmap starts at 132 with 1024 bytes per row.
-            int gw = (int)(BitConverter.ToSingle(p0, b) * 1024f);
-            int gt = (int)(BitConverter.ToSingle(p0, b + 4) * 512f);
-            int gw2 = p0[b + 16], gh2 = p0[b + 17];
+            int gx = (int)(BitConverter.ToSingle(font, b) * 1024f);
+            int gy = (int)(BitConverter.ToSingle(font, b + 4) * 512f);
+            int gw = font[b + 16], gh = font[b + 17];
             bool used = false;
-            for (int y = gt; y < gt + gh2 && !used; y++)
-                for (int x = gw; x < gw + gw2; x++)
-                    if (p0[132 + y * 1024 + x] != 0) { used = true; break; }
+            for (int y = gy; y < gy + gh && !used; y++)
+                for (int x = gx; x < gx + gw; x++)
+                    if (font[132 + y * 1024 + x] != 0) { used = true; break; }
             // usedMax ends as the row under the lowest inked kept glyph; kept glyphs with no ink
             // go to cleared.
-            if (used) { if (gt + gh2 > usedMax) usedMax = gt + gh2; }
+            if (used) { if (gy + gh > usedMax) usedMax = gy + gh; }
             else cleared.Add(i);
         }
         int[] availCells = Enumerable.Range(0, ct).Where(i => !keep.Contains(i)).ToArray();
         // Cells not kept are offered for reuse, with usedMax + 2 passed as the starting row.
-        var plan = MadMaxFont.ReuseGlyphs(p0, byH, availCells, usedMax + 2, out string manReuse);
+        var patchedFont = MadMaxFont.ReuseGlyphs(font, byH, availCells, usedMax + 2, out string manReuse);
 
         // Blank kept glyphs get a box of their own size at x 1000 ending on the bottom row. For
         // example, w 10 and h 20 give u from 1000/1024 to 1010/1024 and v from 492/512 to 1.
         foreach (int i in cleared)
         {
-            int b = sbk + i * 24;
-            int w = plan[b + 16], h = plan[b + 17];
-            Buffer.BlockCopy(BitConverter.GetBytes(1000f / 1024), 0, plan, b, 4);
-            Buffer.BlockCopy(BitConverter.GetBytes((512 - h) / 512f), 0, plan, b + 4, 4);
-            Buffer.BlockCopy(BitConverter.GetBytes((1000 + w) / 1024f), 0, plan, b + 8, 4);
-            Buffer.BlockCopy(BitConverter.GetBytes(1f), 0, plan, b + 12, 4);
+            int b = records + i * 24;
+            int w = patchedFont[b + 16], h = patchedFont[b + 17];
+            Buffer.BlockCopy(BitConverter.GetBytes(1000f / 1024), 0, patchedFont, b, 4);
+            Buffer.BlockCopy(BitConverter.GetBytes((512 - h) / 512f), 0, patchedFont, b + 4, 4);
+            Buffer.BlockCopy(BitConverter.GetBytes((1000 + w) / 1024f), 0, patchedFont, b + 8, 4);
+            Buffer.BlockCopy(BitConverter.GetBytes(1f), 0, patchedFont, b + 12, 4);
         }
-        ArcPatcher.Put(tab, arc, fontHash, plan);
+        ArcPatcher.Put(tab, arc, fontHash, patchedFont);
         prog(25);
 
         // translations -> string banks in game0.arc
