@@ -110,13 +110,13 @@ public static class ArchiveReader
         {
             // Each group is a hash and a frame count; the second word of each 8-byte record is a
             // frame start inside the stored data. With no break, the last matching group wins.
-            uint num = BitConverter.ToUInt32(tab, p); int ns = BitConverter.ToInt32(tab, p + 4); p += 8;
-            if (num == hash)
+            uint groupHash = BitConverter.ToUInt32(tab, p); int frameCount = BitConverter.ToInt32(tab, p + 4); p += 8;
+            if (groupHash == hash)
             {
-                offs = new uint[ns];
-                for (int k = 0; k < ns; k++) offs[k] = BitConverter.ToUInt32(tab, p + 8 * k + 4);
+                offs = new uint[frameCount];
+                for (int k = 0; k < frameCount; k++) offs[k] = BitConverter.ToUInt32(tab, p + 8 * k + 4);
             }
-            p += 8 * ns;
+            p += 8 * frameCount;
         }
         for (; p + 16 <= tab.Length; p += 16)
         {
@@ -522,12 +522,12 @@ public static class MmInstall
         for (int i = 0; i < firstStrs.Length; i++)
         {
             if (firstStrs[i] == null) continue;
-            string en;
-            if (!tr.TryGetValue(firstStrs[i], out en)) continue;
-            // Translations over 60 characters get 55 as minLines; the same 60 and 55 are passed to
+            string ar;
+            if (!tr.TryGetValue(firstStrs[i], out ar)) continue;
+            // Translations over 60 characters wrap at 55 characters; the same 60 and 55 are passed to
             // SlInjector.Run.
-            int minLines = en.Length > 60 ? 55 : 0;
-            firstStrs[i] = ArabicGlyphSet.ToGameText(en, minLines, firstStrs[i]);
+            int wrap = ar.Length > 60 ? 55 : 0;
+            firstStrs[i] = ArabicGlyphSet.ToGameText(ar, wrap, firstStrs[i]);
             total++;
         }
         // This bank is always written back, even when nothing matched; the banks below are skipped
@@ -545,10 +545,10 @@ public static class MmInstall
             for (int i = 0; i < strs.Length; i++)
             {
                 if (string.IsNullOrEmpty(strs[i])) continue;
-                string en;
-                if (!tr.TryGetValue(strs[i], out en)) continue;
-                int minLines = en.Length > 60 ? 55 : 0;
-                strs[i] = ArabicGlyphSet.ToGameText(en, minLines, strs[i]);
+                string ar;
+                if (!tr.TryGetValue(strs[i], out ar)) continue;
+                int wrap = ar.Length > 60 ? 55 : 0;
+                strs[i] = ArabicGlyphSet.ToGameText(ar, wrap, strs[i]);
                 n++;
             }
             if (n > 0) { ArcPatcher.Put(tab, arc, hv, StringLookup.Rebuild(sarc, strs)); total += n; }
