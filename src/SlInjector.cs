@@ -17,7 +17,7 @@ public static class SlInjector
         // count 8-byte entries}, then 16-byte footer records of {hash, offset, compressed size,
         // uncompressed size}.
         byte[] tab = File.ReadAllBytes(liveTabPath);
-        uint mod = BitConverter.ToUInt32(tab, 0);
+        uint align = BitConverter.ToUInt32(tab, 0);
         int n = BitConverter.ToInt32(tab, 4);
         var dirPos = new Dictionary<uint, int>();
         var dirCount = new Dictionary<uint, int>();
@@ -40,7 +40,7 @@ public static class SlInjector
             if (!footer.ContainsKey(hash)) footer[hash] = f;
         }
 
-        int knt = 0, fnt = 0, snt = 0;
+        int containers = 0, strings = 0, tables = 0;
         using (var fs = new FileStream(arcPath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
         foreach (Job job in jobs)
         {
@@ -62,7 +62,7 @@ public static class SlInjector
                     }
                 if (hits == 0) continue;
                 u = Sarc.ReplaceEntry(u, name, StringLookup.Rebuild(member, rows), out int _);
-                dirty = true; snt++; fnt += hits;
+                dirty = true; tables++; strings += hits;
             }
             if (!dirty) continue;
             // Without a directory, the whole buffer is one chunk starting at 0.
@@ -73,10 +73,10 @@ public static class SlInjector
                 for (int i = 0; i < offsets.Length; i++) offsets[i] = BitConverter.ToUInt32(tab, dp + 8 * i);
             }
             var blob = new MemoryStream();
-            var docOffs = new uint[offsets.Length];
+            var packedOffs = new uint[offsets.Length];
             for (int i = 0; i < offsets.Length; i++)
             {
-                docOffs[i] = (uint)blob.Length;
+                packedOffs[i] = (uint)blob.Length;
                 int a = (int)offsets[i];
                 int b = i + 1 < offsets.Length ? (int)offsets[i + 1] : u.Length;
                 // Each chunk is its own deflate stream; leaveOpen keeps blob usable for the next
@@ -85,9 +85,9 @@ public static class SlInjector
                     z.Write(u, a, b - a);
             }
             byte[] bytes = blob.ToArray();
-            // Rounds the append point up to a multiple of mod, which must be non-zero: mod 0x800
+            // Rounds the append point up to a multiple of align, which must be non-zero: align 0x800
             // and length 0x1234 give 0x1800.
-            long off = (fs.Length + mod - 1) / mod * mod;
+            long off = (fs.Length + align - 1) / align * align;
             // Footer fields are 32-bit, so the appended data must end within uint range.
             if (off + bytes.Length > uint.MaxValue)
                 throw new Exception("arc too large: " + arcPath);
@@ -100,12 +100,12 @@ public static class SlInjector
             Buffer.BlockCopy(BitConverter.GetBytes((uint)u.Length), 0, tab, fp + 12, 4);
             if (offsets.Length > 1)
                 for (int i = 0; i < offsets.Length; i++)
-                    Buffer.BlockCopy(BitConverter.GetBytes(docOffs[i]), 0, tab, dp + 8 * i + 4, 4);
-            knt++;
+                    Buffer.BlockCopy(BitConverter.GetBytes(packedOffs[i]), 0, tab, dp + 8 * i + 4, 4);
+            containers++;
         }
         // The table is written only after every append, so a failure before this leaves it
         // pointing at the old, unmoved data.
         File.WriteAllBytes(liveTabPath, tab);
-        return string.Format("{0}: {1} containers, {2} tables, {3} strings", Path.GetFileName(arcPath), knt, snt, fnt);
+        return string.Format("{0}: {1} containers, {2} tables, {3} strings", Path.GetFileName(arcPath), containers, tables, strings);
     }
 }
