@@ -76,7 +76,7 @@ public static class ArabicGlyphSet
         });
         string core = ToGameTextCore(arabicLogical, wrap);
         if (icons.Count == 0) return core;
-        var sb = new System.Text.StringBuilder(core.Length + 8);
+        var sb = new StringBuilder(core.Length + 8);
         foreach (char c in core)
         {
             int i = c - 0xE100;

@@ -153,7 +153,7 @@ public static class ArchiveReader
                 }
                 byte[] res = ms.ToArray();
                 // The inflated frames together must give exactly the recorded original size.
-                if (res.Length != (int)osize) throw new Exception("size mismatch");
+                if (res.Length != osize) throw new Exception("size mismatch");
                 return res;
             }
         }
@@ -254,7 +254,7 @@ public static class StringLookup
         {
             int off = pool + (int)BitConverter.ToUInt32(b, idx + i * 24 + 4);
             int e = off; while (b[e] != 0) e++;
-            r[i] = System.Text.Encoding.UTF8.GetString(b, off, e - off);
+            r[i] = Encoding.UTF8.GetString(b, off, e - off);
         }
         return r;
     }
@@ -282,7 +282,7 @@ public static class StringLookup
             if (!seen.TryGetValue(s, out o))
             {
                 o = (int)m.Length;
-                byte[] d = System.Text.Encoding.UTF8.GetBytes(s);
+                byte[] d = Encoding.UTF8.GetBytes(s);
                 m.Write(d, 0, d.Length); m.WriteByte(0);
                 seen[s] = o;
             }
@@ -399,7 +399,7 @@ public static class MmInstall
         Restore(game, log);   // latest backups -> start from a clean tab
 
         // which archive entries the injector has to carry, grouped per .arc
-        string[] idx = System.Text.Encoding.UTF8.GetString(files["sl_index.txt"]).Split('\n');
+        string[] idx = Encoding.UTF8.GetString(files["sl_index.txt"]).Split('\n');
         // sl_index.txt lines are "arc|sarc hash|name". Blank lines, BOMs and lines with fewer than
         // three fields are dropped.
         var jobs = idx.Select(l => l.Trim('\r', ' ', '\uFEFF')).Where(l => l.Length > 0)
@@ -509,7 +509,7 @@ public static class MmInstall
         // translations -> string banks in game0.arc
         log("جارٍ تطبيق النصوص العربية...", false);
         var ser = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-        var d = (Dictionary<string, object>)ser.DeserializeObject(System.Text.Encoding.UTF8.GetString(files["translations.json"]));
+        var d = (Dictionary<string, object>)ser.DeserializeObject(Encoding.UTF8.GetString(files["translations.json"]));
         var tr = new Dictionary<string, string>(StringComparer.Ordinal);
         // Every value must be a string, or the cast throws. Keys are matched ordinally against the
         // game's current text.
