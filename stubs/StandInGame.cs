@@ -86,19 +86,19 @@ public static class StandInGame
             8211, 8212, 8216, 8217, 8220, 8221, 8226, 8230, 8482, 8364, 163 }).ToList();
         var codes = kept.Concat(Enumerable.Range(97, 26)).Concat(Enumerable.Range(161, 95).Where(c => !kept.Contains(c)))
                         .Concat(Enumerable.Range(0x100, 0x80)).ToList();
-        int sa = 132 + 1024 * 512, sbk = sa + 16, bm = sbk + codes.Count * 24;
-        byte[] f = new byte[bm + (0x10000 - 32) * 2];
-        Put(f, 0, (uint)(sa - 4));
-        Buffer.BlockCopy(BitConverter.GetBytes((ushort)codes.Count), 0, f, sa + 12, 2);
-        for (int m = bm; m < f.Length; m++) f[m] = 0xFF;
+        int block = 132 + 1024 * 512, records = block + 16, map = records + codes.Count * 24;
+        byte[] f = new byte[map + (0x10000 - 32) * 2];
+        Put(f, 0, (uint)(block - 4));
+        Buffer.BlockCopy(BitConverter.GetBytes((ushort)codes.Count), 0, f, block + 12, 2);
+        for (int m = map; m < f.Length; m++) f[m] = 0xFF;
         const int w = 12, h = 20;
         for (int i = 0; i < codes.Count; i++)
         {
-            int c = codes[i], x = i % 76 * (w + 1), y = i / 76 * (h + 1), b = sbk + i * 24;
+            int c = codes[i], x = i % 76 * (w + 1), y = i / 76 * (h + 1), b = records + i * 24;
             Buffer.BlockCopy(new[] { x / 1024f, y / 512f, (x + w) / 1024f, (y + h) / 512f }.SelectMany(BitConverter.GetBytes).ToArray(), 0, f, b, 16);
             f[b + 16] = w;
             f[b + 17] = h;
-            Buffer.BlockCopy(BitConverter.GetBytes((ushort)i), 0, f, bm + (c - 32) * 2, 2);
+            Buffer.BlockCopy(BitConverter.GetBytes((ushort)i), 0, f, map + (c - 32) * 2, 2);
             // Spaces stay blank; every other cell gets a pattern of its own.
             if (c == 32 || c == 160) continue;
             for (int py = 2; py < h - 2; py++)

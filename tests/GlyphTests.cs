@@ -52,9 +52,9 @@ public class GlyphTests
     public void ReuseGlyphsPacksShelvesFromTheStartRowAndFreesTheOldCodes()
     {
         byte[] font = StandInFont(), before = (byte[])font.Clone();
-        int sbk = 4 + (int)BitConverter.ToUInt32(font, 0) + 16, bm = sbk + BitConverter.ToUInt16(font, sbk - 4) * 24;
-        Func<byte[], int, int> map = (f, c) => BitConverter.ToUInt16(f, bm + (c - 32) * 2);
-        int[] cells = "abcd".Select(c => map(font, c)).ToArray();
+        int records = 4 + (int)BitConverter.ToUInt32(font, 0) + 16, map = records + BitConverter.ToUInt16(font, records - 4) * 24;
+        Func<byte[], int, int> glyphAt = (f, c) => BitConverter.ToUInt16(f, map + (c - 32) * 2);
+        int[] cells = "abcd".Select(c => glyphAt(font, c)).ToArray();
         var images = new List<GlyphImage> { Box(0x701, 400, 30), Box(0x702, 400, 25), Box(0x703, 400, 20), Box(0x704, 10, 20) };
         byte[] f2 = MadMaxFont.ReuseGlyphs(font, images, cells, 60, out string man);
         Assert.Equal(before, font);
@@ -64,8 +64,8 @@ public class GlyphTests
         for (int k = 0; k < 4; k++)
         {
             GlyphImage g = images[k];
-            int b = sbk + cells[k] * 24, x = at[k][0], y = at[k][1];
-            Assert.Equal(cells[k], map(f2, g.Code));
+            int b = records + cells[k] * 24, x = at[k][0], y = at[k][1];
+            Assert.Equal(cells[k], glyphAt(f2, g.Code));
             Assert.Equal(new[] { x / 1024f, y / 512f, (x + g.W) / 1024f, (y + g.H) / 512f },
                          Enumerable.Range(0, 4).Select(i => BitConverter.ToSingle(f2, b + 4 * i)));
             Assert.Equal(new[] { (byte)g.W, (byte)g.H }, new[] { f2[b + 16], f2[b + 17] });
@@ -76,8 +76,8 @@ public class GlyphTests
                     Assert.Equal(r >= 0 && r < g.H && c >= 0 && c < g.W ? g.Code & 0xFF : 0, v);
                 }
         }
-        Assert.All("abcd", c => Assert.Equal(0xFFFF, map(f2, c)));
-        Assert.Equal(map(font, 'A'), map(f2, 'A'));
+        Assert.All("abcd", c => Assert.Equal(0xFFFF, glyphAt(f2, c)));
+        Assert.Equal(glyphAt(font, 'A'), glyphAt(f2, 'A'));
         Assert.Equal(before.Take(132 + 60 * 1024), f2.Take(132 + 60 * 1024));
         Assert.All(f2.Skip(132 + 60 * 1024 + 1000).Take(20), v => Assert.Equal(0, v));
     }

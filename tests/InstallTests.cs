@@ -41,13 +41,13 @@ public class InstallTests
 
         // Every Arabic glyph has a cell of its own, its box inside the atlas and inked.
         byte[] font = ArchiveReader.Read(Game(game, "game0.tab"), Game(game, "game0.arc"), 0x13A635B8);
-        int sbk = 4 + (int)BitConverter.ToUInt32(font, 0) + 16, ct = BitConverter.ToUInt16(font, sbk - 4);
-        var cells = ArabicGlyphSet.Entries.Select(e => BitConverter.ToUInt16(font, sbk + ct * 24 + (e.Custom - 32) * 2)).ToList();
+        int records = 4 + (int)BitConverter.ToUInt32(font, 0) + 16, ct = BitConverter.ToUInt16(font, records - 4);
+        var cells = ArabicGlyphSet.Entries.Select(e => BitConverter.ToUInt16(font, records + ct * 24 + (e.Custom - 32) * 2)).ToList();
         Assert.All(cells, c => Assert.True(c < ct));
         Assert.Equal(cells.Count, cells.Distinct().Count());
         foreach (int c in cells)
         {
-            int b = sbk + c * 24, x = (int)Math.Round(BitConverter.ToSingle(font, b) * 1024), y = (int)Math.Round(BitConverter.ToSingle(font, b + 4) * 512);
+            int b = records + c * 24, x = (int)Math.Round(BitConverter.ToSingle(font, b) * 1024), y = (int)Math.Round(BitConverter.ToSingle(font, b + 4) * 512);
             Assert.True(x + font[b + 16] <= 1000 && y + font[b + 17] <= 512);
             Assert.Contains(Enumerable.Range(0, font[b + 17]), r => font.Skip(132 + (y + r) * 1024 + x).Take(font[b + 16]).Any(v => v >= 128));
         }
